@@ -17,6 +17,10 @@ namespace CommonCorePlugin
 		public override IEnumerable<SettingStore> SettingStores => Array.Empty<SettingStore>();
 		public IApplicationWrapper App { get; }
 		private IHasWriteableConsole? Console { get; }
+		/// <summary>
+		/// The address that SendWakeOnLan sends the packet to.
+		/// </summary>
+		public IPAddress WakeOnLanAddress { get; set; } = IPAddress.Broadcast;
 
 		/// <summary>
 		/// Used as a context check so empty-server tasks are only offered when the application
@@ -143,9 +147,7 @@ namespace CommonCorePlugin
 		{
 			if (TimeoutSeconds > 0)
 			{
-				// TimeoutSeconds * 1000 is int arithmetic, so values above 2147483 seconds
-				// overflow.
-				var timeoutTask = Task.Delay(TimeoutSeconds * 1000);
+				var timeoutTask = Task.Delay(TimeSpan.FromSeconds(TimeoutSeconds));
 				var appStateTask = App.WaitForStateAsync(State);
 				var completed = await Task.WhenAny(timeoutTask, appStateTask);
 				// On timeout the state wait is left running; it is not cancelled.
@@ -253,9 +255,8 @@ namespace CommonCorePlugin
 			}
 
 			task.State = result ? TaskState.Success : TaskState.SilentFailure;
-			// Reason is set even on success; callers should look at State, not at whether Reason
-			// is present.
-			task.Reason = $"Condition not met: {ValueToCheck} {Operation} {ValueToCompare}";
+			if (!result)
+				task.Reason = $"Condition not met: {ValueToCheck} {Operation} {ValueToCompare}";
 			return task;
 		}
 
@@ -345,9 +346,9 @@ namespace CommonCorePlugin
 			try
 			{
 				UdpClient wolClient = new UdpClient();
-				// Sent to the limited broadcast address on UDP port 9; the target is chosen by the
-				// MAC inside the payload, not by the IP address.
-				wolClient.Connect(IPAddress.Broadcast, 9);
+				// Sent to WakeOnLanAddress, the limited broadcast address unless set, on UDP port 9;
+				// the target is chosen by the MAC inside the payload, not by the IP address.
+				wolClient.Connect(WakeOnLanAddress, 9);
 				// Magic packet layout: 6 bytes of 0xFF, then the MAC repeated 16 times, 6 + 16 * 6
 				// = 102 bytes.
 				byte[] packet = new byte[102];
