@@ -56,21 +56,29 @@ namespace CommonCorePlugin
 
 		/// <summary>
 		/// async void because it is an event handler; an exception from UpdateAndRestart here
-		/// cannot be awaited by the raiser.
+		/// cannot be awaited by the raiser, so it is logged.
 		/// </summary>
 		private async void PluginMain_UserLeaves(object? sender, UserEventArgs e)
 		{
-			// Update takes priority over restart; if both are pending, only the update runs and
-			// PendingRestart stays set until the next empty leave or a stop.
-			if (PendingUpdate && UserList!.Users.Count == 0)
+			try
 			{
-				PendingUpdate = false;
-				await UpdateAndRestart();
+				// Update takes priority over restart; if both are pending, only the update runs and
+				// PendingRestart stays set until the next empty leave or a stop.
+				if (PendingUpdate && UserList!.Users.Count == 0)
+				{
+					PendingUpdate = false;
+					await UpdateAndRestart();
+				}
+				else if (PendingRestart && UserList!.Users.Count == 0)
+				{
+					PendingRestart = false;
+					App.Restart();
+				}
 			}
-			else if (PendingRestart && UserList!.Users.Count == 0)
+			catch (Exception ex)
 			{
-				PendingRestart = false;
-				App.Restart();
+				log.Warning("Failed to run the update or restart pending until the server was empty");
+				log.WriteException(ex);
 			}
 		}
 
@@ -345,7 +353,7 @@ namespace CommonCorePlugin
 
 			try
 			{
-				UdpClient wolClient = new UdpClient();
+				using UdpClient wolClient = new UdpClient();
 				// Sent to WakeOnLanAddress, the limited broadcast address unless set, on UDP port 9;
 				// the target is chosen by the MAC inside the payload, not by the IP address.
 				wolClient.Connect(WakeOnLanAddress, 9);
@@ -357,8 +365,7 @@ namespace CommonCorePlugin
 				for (int i = 0; i < 16; i++)
 					Array.Copy(macBuffer, 0, packet, 6 + (i * 6), 6);
 				wolClient.Send(packet, packet.Length);
-				// Close is skipped if Connect or Send throws, so the client is only released on
-				// success.
+				// If Connect or Send throws, the using declaration releases the client.
 				wolClient.Close();
 				return ActionResult.Success;
 			}

@@ -100,6 +100,44 @@ namespace CommonCorePlugin.Tests
 			Assert.Equal(task == nameof(PluginMain.ScheduleEmptyUpdate) ? [Stopping, NotRunning, Updating, NotRunning, Starting, Running] : new[] { Stopping, NotRunning, Starting, Running }, states);
 		}
 
+		[Theory]
+		[InlineData(nameof(PluginMain.ScheduleEmptyUpdate))]
+		[InlineData(nameof(PluginMain.ScheduleEmptyRestart))]
+		public async Task ScheduledTaskThatFailsOnLastLeaveIsLogged(string task)
+		{
+			var failing = new FailingApplication();
+			var failingPlugin = new PluginMain(failing, new ConsoleLogger(output));
+			await ((Task?)typeof(PluginMain).GetMethod(task)!.Invoke(failingPlugin, null) ?? Task.CompletedTask);
+			failing.LeaveAll();
+			await Task.Delay(200);
+			Assert.StartsWith("Warning: ", output.ToString());
+			Assert.Contains("failed to start", output.ToString());
+		}
+
+		/// <summary>
+		/// An application with one user whose update and restart throw.
+		/// </summary>
+		private class FailingApplication : IApplicationWrapper, IHasSimpleUserList
+		{
+			private readonly List<string> users = new() { "alice" };
+			public event EventHandler<ApplicationStateChangeEventArgs>? StateChanged { add { } remove { } }
+			public event EventHandler<UserEventArgs>? UserLeaves;
+			public ApplicationState State => Running;
+			public bool HasJoinTracking => true;
+			public IReadOnlyCollection<string> Users => users;
+			public void Stop() { }
+			public void Restart() => throw new InvalidOperationException("failed to start");
+			public Task Start() => Task.CompletedTask;
+			public RunningTask? Update() => throw new InvalidOperationException("failed to start");
+			public Task WaitForStateAsync(params ApplicationState[] states) => Task.CompletedTask;
+
+			public void LeaveAll()
+			{
+				users.Clear();
+				UserLeaves?.Invoke(this, new UserEventArgs());
+			}
+		}
+
 		[Fact]
 		public async Task WaitForAppStateWaitsOrTimesOut()
 		{
