@@ -109,7 +109,6 @@ namespace CommonCorePlugin.Tests
 			var failingPlugin = new PluginMain(failing, new ConsoleLogger(output));
 			await ((Task?)typeof(PluginMain).GetMethod(task)!.Invoke(failingPlugin, null) ?? Task.CompletedTask);
 			failing.LeaveAll();
-			await Task.Delay(200);
 			Assert.StartsWith("Warning: ", output.ToString());
 			Assert.Contains("failed to start", output.ToString());
 		}
