@@ -37,7 +37,7 @@ namespace CommonCorePlugin
 			Console = app as IHasWriteableConsole;
 			UserList = app as IHasSimpleUserList;
 			if (UserList is not null)
-				UserList.UserLeaves += PluginMain_UserLeaves;
+				UserList.UserLeaves += UserList_UserLeaves;
 		}
 
 		/// <summary>
@@ -58,7 +58,7 @@ namespace CommonCorePlugin
 		/// async void because it is an event handler; an exception from UpdateAndRestart here
 		/// cannot be awaited by the raiser, so it is logged.
 		/// </summary>
-		private async void PluginMain_UserLeaves(object? sender, UserEventArgs e)
+		private async void UserList_UserLeaves(object? sender, UserEventArgs e)
 		{
 			try
 			{
