@@ -278,8 +278,7 @@ namespace CommonCorePlugin
 		public static RunningTask StopTrigger()
 		{
 			// Status false halts the remaining tasks of the trigger.
-			var task = new RunningTask(null!) { Status = false };
-			return task;
+			return new RunningTask(null!) { Status = false };
 		}
 
 		[ScheduleableTask("End if", "Conditions", closesScope: true)]
